@@ -25,7 +25,8 @@ sealed class Decoder
         if (count < 0 || count > Cars || index >= Cars) throw new IOException("Nombre de véhicules LMU incohérent");
         int vt = Top("telemInfo") + index * Size("TelemInfoV01");
         // The telemetry car's mID picks the scoring car; when several hold it, the last one wins.
-        if (b[Top("playerHasVehicle")] != 0) for (int i = 0; i < count; i++) { int q = Top("vehScoringInfo") + i * Size("VehicleScoringInfoV01"); if (BitConverter.ToInt32(b, q + V("mID")) == BitConverter.ToInt32(b, vt + T("mID"))) vs = q; }
+        int id = BitConverter.ToInt32(b, vt + T("mID")), first = Top("vehScoringInfo"), stride = Size("VehicleScoringInfoV01");
+        if (b[Top("playerHasVehicle")] != 0) for (int i = 0; i < count; i++) if (BitConverter.ToInt32(b, first + i * stride + V("mID")) == id) vs = first + i * stride;
         bool car = vs >= 0; ulong steam = car ? BitConverter.ToUInt64(b, vs + V("mSteamID")) : 0;
         var session = new { track = Text(b, Info("mTrackName"), 64), number = BitConverter.ToInt32(b, Info("mSession")), startET = Num(BitConverter.ToSingle(b, Info("mStartET"))), elapsedS = Num(BitConverter.ToDouble(b, Info("mCurrentET"))) };
         var driver = car ? new { confirmed = b[vs + V("mIsPlayer")] == 1 && b[vs + V("mControl")] == 0, name = Text(b, vs + V("mDriverName"), 32), steamId = steam == 0 ? null : steam.ToString() } : null;
